@@ -7,13 +7,8 @@ using System.Windows.Forms;
 using DRAVEVIO.Robotics.Dcl;
 using DRAVEVIO.Robotics.Dcl.Controller;
 using DRAVEVIO.Robotics.Dcl.Rapid;
-using DRAVEVIO.Robotics.Dcl.Resources;
-using DRAVEVIO.Robotics.Taf.RuntimeReflection;
-using DRAVEVIO.Robotics.Tps.Config;
 using DRAVEVIO.Robotics.Tps.Controls;
 using DRAVEVIO.Robotics.Tps.Resources;
-using DRAVEVIO.Robotics.Tps.SystemSettings;
-using DRAVEVIO.Robotics.Tps.Taf.Reflection;
 using DRAVEVIO.Robotics.Tps.Windows.Forms;
 
 namespace DRAVEVIO.Robotics.Tps.Production
@@ -883,7 +878,7 @@ namespace DRAVEVIO.Robotics.Tps.Production
 				ExceptionHelp.GenerateException(this, "GetOperatingMode", ex);
 			}
 
-			return OperatingModeType.Auto;
+			return OperatingModeType.AUTO;
 		}
 		#endregion Public Methods
 
