@@ -129,9 +129,13 @@ namespace DRAVEVIO.Robotics.Tps.Windows.Forms
 		public void ShowMe(Control owner)
 		{
 			string[] patterns = Filter.Split('|')[Math.Max(FilterIndex, 1) * 2 - 1].Split(';');
-			ComboBox name = new ComboBox { DropDownStyle = ComboBoxStyle.Simple };
-			name.Items.AddRange(patterns.SelectMany(p => Directory.GetFiles(InitialDirectory, p)).Select(Path.GetFileName).OrderBy(f => f).ToArray());
-			Dialog.Show(Path.GetFullPath(InitialDirectory), name, new[] { "OK", "Cancel" }, pressed =>
+			ListBox files = new ListBox { Dock = DockStyle.Fill };
+			TextBox name = new TextBox { Dock = DockStyle.Bottom };
+			files.Items.AddRange(patterns.SelectMany(p => Directory.GetFiles(InitialDirectory, p)).Select(Path.GetFileName).OrderBy(f => f).ToArray());
+			files.SelectedIndexChanged += (s, e) => name.Text = (string)files.SelectedItem;
+			Panel body = new Panel();
+			body.Controls.AddRange(new Control[] { files, name });
+			Dialog.Show(Path.GetFullPath(InitialDirectory), body, new[] { "OK", "Cancel" }, pressed =>
 			{
 				if (pressed == "OK" && name.Text.Length > 0)
 				{

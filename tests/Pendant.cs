@@ -71,7 +71,8 @@ namespace DRAVEVIO.Robotics.Tps.Production.Tests
 		public static void Load(string task, string program)
 		{
 			using (Task t = new Task(new TaskInfo(task)))
-				t.LoadProgram(Path.Combine(Home, program), LoadMode.REPLACE, true);
+				if (program.EndsWith(".pgf")) t.LoadProgram(Path.Combine(Home, program), LoadMode.REPLACE, true);
+				else t.LoadS4Program(Path.Combine(Home, program));
 		}
 
 		public string Write(string name, string text)
@@ -100,7 +101,12 @@ namespace DRAVEVIO.Robotics.Tps.Production.Tests
 		{
 			Press("Load Program...");
 			if (DialogText.Contains("Yes")) Answer("Yes");
-			All(Dialog).OfType<ComboBox>().Single().Text = file;
+			LoadThroughMenuDialog(file);
+		}
+
+		public void LoadThroughMenuDialog(string file)
+		{
+			All(Dialog).OfType<TextBox>().Single().Text = file;
 			Answer("OK");
 		}
 
@@ -110,7 +116,7 @@ namespace DRAVEVIO.Robotics.Tps.Production.Tests
 				return string.Format(reader.ReadToEnd().Split('\n').First(l => l.StartsWith(key + "=")).Substring(key.Length + 1), args);
 		}
 
-		private static IEnumerable<Control> All(Control control) =>
+		public static IEnumerable<Control> All(Control control) =>
 			control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
 		public void Dispose()
