@@ -68,6 +68,7 @@ namespace DRAVEVIO.Robotics.Tps.Production.Tests
 		public string MPRow => Code.GetText(Code.MotionPointerRow).Trim();
 		public string Title => View.Text;
 
+		/// <param name="program">A file in HOME, or a full path.</param>
 		public static void Load(string task, string program)
 		{
 			using (Task t = new Task(new TaskInfo(task)))
