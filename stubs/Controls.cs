@@ -106,6 +106,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 		{
 			Graphics g = e.Graphics;
 			int h = Font.Height;
+			StringFormat format = new StringFormat(StringFormat.GenericTypographic) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces };
 			if (BufferStartRow == -1) g.DrawString(_settings.NoTextMessage, Font, Brushes.Gray, PointerMargin, h);
 			else for (int i = 0; i < NoOfEditorRows; i++)
 			{
@@ -113,13 +114,13 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 				string text = GetText(row);
 				if (_selection != null && row >= _selection[0] && row <= _selection[2])
 				{
-					float x0 = row == _selection[0] ? g.MeasureString(text.Substring(0, Math.Min(_selection[1], text.Length)), Font).Width : 0;
-					float x1 = row == _selection[2] ? g.MeasureString(text.Substring(0, Math.Min(_selection[3], text.Length)), Font).Width : Width;
+					float x0 = row == _selection[0] ? g.MeasureString(text.Substring(0, Math.Min(_selection[1], text.Length)), Font, PointF.Empty, format).Width : 0;
+					float x1 = row == _selection[2] ? g.MeasureString(text.Substring(0, Math.Min(_selection[3], text.Length)), Font, PointF.Empty, format).Width : Width;
 					g.FillRectangle(Brushes.LightSkyBlue, PointerMargin + x0, y, x1 - x0, h);
 				}
 				if (row == ProgramPointerRow) g.FillPolygon(Brushes.OrangeRed, new[] { new Point(4, y + 3), new Point(20, y + h / 2), new Point(4, y + h - 3) });
 				if (row == MotionPointerRow) g.FillEllipse(Brushes.RoyalBlue, 22, y + 3, h - 6, h - 6);
-				g.DrawString(text, Font, Brushes.Black, PointerMargin, y);
+				g.DrawString(text, Font, Brushes.Black, PointerMargin, y, format);
 			}
 			base.OnPaint(e);
 		}

@@ -70,18 +70,26 @@ namespace DRAVEVIO.Robotics.PendantHost
 			for (string line; (line = Console.ReadLine()) != null;)
 			{
 				string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-				if (words.Length == 2) window.Invoke((MethodInvoker)(() =>
+				if (words.Length != 2) continue;
+				try
 				{
-					switch (words[0])
+					window.Invoke((MethodInvoker)(() =>
 					{
-						case "start": VirtualController.Start(words[1]); break;
-						case "stop": VirtualController.Stop(words[1]); break;
-						case "step": VirtualController.Step(words[1]); break;
-						case "mode": VirtualController.SetOperatingMode((OperatingModeType)Enum.Parse(typeof(OperatingModeType), words[1])); break;
-						case "state": VirtualController.SetState((StateType)Enum.Parse(typeof(StateType), words[1])); break;
-						case "mastership": VirtualController.HoldMastershipElsewhere(words[1] == "on"); break;
-					}
-				}));
+						switch (words[0])
+						{
+							case "start": VirtualController.Start(words[1]); break;
+							case "stop": VirtualController.Stop(words[1]); break;
+							case "step": VirtualController.Step(words[1]); break;
+							case "mode": VirtualController.SetOperatingMode((OperatingModeType)Enum.Parse(typeof(OperatingModeType), words[1])); break;
+							case "state": VirtualController.SetState((StateType)Enum.Parse(typeof(StateType), words[1])); break;
+							case "mastership": VirtualController.HoldMastershipElsewhere(words[1] == "on"); break;
+						}
+					}));
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine(ex.GetBaseException().Message);
+				}
 			}
 		}
 	}
