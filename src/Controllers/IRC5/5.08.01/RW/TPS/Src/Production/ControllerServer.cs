@@ -324,7 +324,9 @@ namespace DRAVEVIO.Robotics.Tps.Production
 		{
 			try
 			{
-				this._updatedNeeded = true;
+				this._updatedNeeded	= true;
+				this._pendingPCP	= null;
+				this._pendingMP		= null;
 				this.UpdateTitleText();
 				if(this._watching && this.TaskProgramChanged != null)
 				{
