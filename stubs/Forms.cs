@@ -96,9 +96,8 @@ namespace DRAVEVIO.Robotics.Tps.Windows.Forms
 
 	public class MessageBoxEventArgs : EventArgs
 	{
-		public MessageBoxEventArgs(DialogResult result, string buttonText) { DialogResult = result; ButtonText = buttonText; }
+		public MessageBoxEventArgs(DialogResult result, string buttonText) { DialogResult = result; }
 		public DialogResult DialogResult { get; }
-		public string ButtonText { get; }
 	}
 
 	public static class GTPUMessageBox

@@ -21,9 +21,7 @@ namespace DRAVEVIO.Robotics.WinCore.TPAppFwk.Base
 	[AttributeUsage(AttributeTargets.Class)]
 	public class TacStartPanelInfoAttribute : Attribute
 	{
-		public TacStartPanelInfoAttribute(string captionKey, string dll, string type) { CaptionKey = captionKey; Dll = dll; Type = type; }
-		public string CaptionKey { get; }
-		public string Dll { get; }
+		public TacStartPanelInfoAttribute(string captionKey, string dll, string type) { Type = type; }
 		public string Type { get; }
 		public string ImagePath { get; set; }
 	}
@@ -89,11 +87,7 @@ namespace DRAVEVIO.Robotics.Tps.Taf
 
 namespace DRAVEVIO.Robotics.Taf.Base
 {
-	public class TafReflectionMessage
-	{
-		public TafReflectionMessage(string category) { Category = category; }
-		public string Category { get; }
-	}
+	public class TafReflectionMessage { }
 
 	public delegate void TafReflectorEventHandler(object sender, TafReflectionMessage msg);
 
@@ -108,7 +102,7 @@ namespace DRAVEVIO.Robotics.Taf.Base
 			watcher.Changed += (s, e) =>
 			{
 				if (control.IsDisposed) watcher.Dispose();
-				else if (control.IsHandleCreated) control.BeginInvoke(handler, control, new TafReflectionMessage("XML_FILE_CHANGED"));
+				else if (control.IsHandleCreated) control.BeginInvoke(handler, control, new TafReflectionMessage());
 			};
 			watcher.EnableRaisingEvents = true;
 		}

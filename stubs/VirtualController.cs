@@ -41,7 +41,7 @@ namespace DRAVEVIO.Robotics.Dcl
 
 		static VirtualController() { Reset(); }
 
-		public static string HomeDirectory { get; private set; }
+		internal static string HomeDirectory { get; private set; }
 
 		/// <summary>Starts afresh from the settings file: no programs, no mastership held.</summary>
 		public static void Reset()
