@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using DRAVEVIO.Robotics.WinCore.TPAppFwk.Base;
 
 namespace DRAVEVIO.Robotics.Tps.Windows.Forms
 {
@@ -113,7 +114,8 @@ namespace DRAVEVIO.Robotics.Tps.Windows.Forms
 		}
 	}
 
-	/// <summary>Lists the files of <see cref="InitialDirectory"/> that the filter takes; the name can be typed too.</summary>
+	/// <summary>Lists the files of <see cref="InitialDirectory"/> that the filter takes; the name can be typed too.
+	/// It covers its owner view: the view is deactivated while it is open and activated again after the Closed handlers.</summary>
 	public class GTPUOpenFileDialog : IDisposable
 	{
 		public bool AddExtension { get; set; }
@@ -134,6 +136,8 @@ namespace DRAVEVIO.Robotics.Tps.Windows.Forms
 			files.SelectedIndexChanged += (s, e) => name.Text = (string)files.SelectedItem;
 			Panel body = new Panel();
 			body.Controls.AddRange(new Control[] { files, name });
+			ITacActivation view = owner as ITacActivation;
+			view?.Deactivate();
 			Dialog.Show(Path.GetFullPath(InitialDirectory), body, new[] { "OK", "Cancel" }, pressed =>
 			{
 				if (pressed == "OK" && name.Text.Length > 0)
@@ -142,6 +146,7 @@ namespace DRAVEVIO.Robotics.Tps.Windows.Forms
 					FileName = InitialDirectory.TrimEnd('/') + "/" + name.Text;
 				}
 				Closed?.Invoke(this, EventArgs.Empty);
+				view?.Activate();
 			});
 		}
 

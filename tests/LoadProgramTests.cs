@@ -68,6 +68,11 @@ namespace DRAVEVIO.Robotics.Tps.Production.Tests
 				VirtualController.HoldMastershipElsewhere(false);
 				pendant.LoadThroughMenu("nomain.prg");
 				Assert.Contains(Pendant.Text("VIEWPROD_TXT_MSG_PPFAILED"), pendant.DialogText);
+				pendant.Answer("OK");
+				Assert.Equal(-1, pendant.Code.BufferStartRow);
+				pendant.Press("PP to Main");
+				pendant.Answer("Yes");
+				Assert.Contains(Pendant.Text("VIEWPROD_TXT_ERRPP"), pendant.DialogText);
 			}
 		}
 	}
