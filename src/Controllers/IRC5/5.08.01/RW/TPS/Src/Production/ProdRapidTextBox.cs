@@ -681,7 +681,7 @@ namespace DRAVEVIO.Robotics.Tps.Production
 							PositionCollection posColl = this._ctrlServer.Rapid.GetAllModPossible();
 							foreach(TextPos tp in posColl)
 							{
-								if(tp.StartRow == this._selText.StartRow || tp.StartColumn == this._selText.StartColumn || tp.EndRow == this._selText.EndRow || tp.EndColumn == this._selText.EndColumn)
+								if(tp.StartRow == this._selText.StartRow && tp.StartColumn == this._selText.StartColumn && tp.EndRow == this._selText.EndRow && tp.EndColumn == this._selText.EndColumn)
 								{
 									retVal = true;
 									break;
