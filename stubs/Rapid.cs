@@ -114,6 +114,7 @@ namespace DRAVEVIO.Robotics.Dcl.Rapid
 			Info = new ModuleInfo(task, head.Groups[1].Value, has("READONLY"), has("ENCODED"), has("VIEWONLY"));
 			Attributes = new ModuleAttributes { Encoded = has("ENCODED"), NoView = has("NOVIEW"), NoStepIn = has("NOSTEPIN") };
 			RoutineInfo routine = null;
+			string[] parameters = new string[0];
 			for (int row = 2; row < lines.Length; row++)
 			{
 				string s = Regex.Replace(lines[row - 1], "\\s*![^\"]*$", "").Trim();
@@ -122,7 +123,12 @@ namespace DRAVEVIO.Robotics.Dcl.Rapid
 				if (routine == null)
 				{
 					if (end) throw new FormatException(s);
-					if (start.Success) Routines.Add(routine = new RoutineInfo(start.Groups[3].Value, Info));
+					if (start.Success)
+					{
+						Routines.Add(routine = new RoutineInfo(start.Groups[3].Value, Info));
+						parameters = Regex.Matches(Regex.Match(s, @"\((.*)\)").Groups[1].Value, @"(\w+)\s*(?=[,|]|$)").Cast<Match>()
+							.Select(m => m.Groups[1].Value.ToUpperInvariant()).ToArray();
+					}
 				}
 				else if (end) routine = null;
 				else if (start.Success) throw new FormatException(s);
@@ -131,7 +137,9 @@ namespace DRAVEVIO.Robotics.Dcl.Rapid
 					int column = lines[row - 1].IndexOf(s[0]) + 1;
 					TextPos position = new TextPos(Info, row, column, row, column + s.Length);
 					routine.Instructions.Add(position);
-					if (s.StartsWith("Move", StringComparison.OrdinalIgnoreCase)) Moves.Add(position);
+					// A target that is the routine's parameter has no data of its own to modify.
+					if (s.StartsWith("Move", StringComparison.OrdinalIgnoreCase)
+						&& !parameters.Contains(Regex.Match(s, @"^\w+\s+(\w+)").Groups[1].Value.ToUpperInvariant())) Moves.Add(position);
 				}
 				else if (s.Length > 0 && !s.StartsWith("!") && !s.EndsWith(";")
 					&& !Regex.IsMatch(s, @"^(IF|ELSEIF|ELSE|ENDIF|WHILE|ENDWHILE|FOR|ENDFOR|TEST|CASE|DEFAULT|ENDTEST|ERROR)\b", Any))
@@ -185,7 +193,7 @@ namespace DRAVEVIO.Robotics.Dcl.Rapid
 
 		public void ResetPCP() => VirtualController.ResetPCP();
 
-		/// <summary>The positions of the Move instructions in the tasks' programs.</summary>
+		/// <summary>The positions of the Move instructions in the tasks' programs whose targets can be modified.</summary>
 		public PositionCollection GetAllModPossible()
 		{
 			PositionCollection positions = new PositionCollection();

@@ -52,6 +52,14 @@ namespace DRAVEVIO.Robotics.Tps.Production.Tests
 				VirtualController.Step("T_ROB1");
 				Assert.Equal("MoveL *, v200, fine, tool0;", pendant.MPRow);
 				Assert.False(pendant.Item("Modify Position").Enabled);
+
+				Pendant.Load("T_ROB1", pendant.Write("param.prg", "MODULE Param\n VAR robtarget pHome;\n PROC main()\n  MoveL *, v200, fine, tool0;\n  Go pHome;\n ENDPROC\n PROC Go(robtarget p)\n  MoveL p, v200, fine, tool0;\n ENDPROC\nENDMODULE"));
+				VirtualController.Step("T_ROB1");
+				Assert.True(pendant.Item("Modify Position").Enabled);
+				VirtualController.Step("T_ROB1");
+				VirtualController.Step("T_ROB1");
+				Assert.Equal("MoveL p, v200, fine, tool0;", pendant.MPRow);
+				Assert.False(pendant.Item("Modify Position").Enabled);
 			}
 		}
 	}
