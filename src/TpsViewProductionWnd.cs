@@ -1144,33 +1144,33 @@ namespace DRAVEVIO.Robotics.Tps.Production
 				}
 				else
 				{
-					bool indent;
+					bool running;
 					if (e == null || e == System.EventArgs.Empty)
 					{
-						indent = _tbRapidCode._ctrlServer.TaskExecutionState == ExecutionState.Running;
+						running = _tbRapidCode._ctrlServer.TaskExecutionState == ExecutionState.Running;
 					}
 					else
 					{
 						Task.ExecutionStateArgs args = e as Task.ExecutionStateArgs;
 						if (args != null )
 						{
-							indent =  args.ExecutionState == ExecutionState.Running;
+							running =  args.ExecutionState == ExecutionState.Running;
 						}
 						else
 						{
-							indent = _tbRapidCode._ctrlServer.TaskExecutionState == ExecutionState.Running;
+							running = _tbRapidCode._ctrlServer.TaskExecutionState == ExecutionState.Running;
 						}
 					}
 
-					if (!_motionPointerChange || !indent)
+					if (!_motionPointerChange || !running)
 					{
 						this.Text = _tpsRM.GetString ("VIEWPROD_TXT_CAPTION") + " : " + _titleText;
 					}
 
 					if (_operatingMode == OperatingModeType.AUTO)
 					{
-						_miFileLoad.Enabled = !indent;
-						_miMovePPToMain.Enabled = !indent && _tbRapidCode._ctrlServer.Task.ProgramExist;
+						_miFileLoad.Enabled = !running;
+						_miMovePPToMain.Enabled = !running && _tbRapidCode._ctrlServer.Task.ProgramExist;
 						_btOpenEditor.Enabled = false;
 						_btModPos.Enabled = false;
 						_btFindMP.Enabled = false;
@@ -1185,11 +1185,11 @@ namespace DRAVEVIO.Robotics.Tps.Production
 					else
 					{
 						_miSpecial.Enabled = true;
-						_miFileLoad.Enabled = !indent;
-						_miMovePPToMain.Enabled = !indent && _tbRapidCode._ctrlServer.Task.ProgramExist;
-						_btOpenEditor.Enabled = !indent;
-						_btModPos.Enabled = !indent && _tbRapidCode.CheckModPos();
-						_btFindMP.Enabled = !indent && (_tbRapidCode._motionPointer != null);
+						_miFileLoad.Enabled = !running;
+						_miMovePPToMain.Enabled = !running && _tbRapidCode._ctrlServer.Task.ProgramExist;
+						_btOpenEditor.Enabled = !running;
+						_btModPos.Enabled = !running && _tbRapidCode.CheckModPos();
+						_btFindMP.Enabled = !running && (_tbRapidCode._motionPointer != null);
 						_btFindPP.Enabled = _miMovePPToMain.Enabled;
 					}
 
