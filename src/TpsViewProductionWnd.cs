@@ -374,7 +374,6 @@ namespace DRAVEVIO.Robotics.Tps.Production
 
 				foreach (TaskInfo info in _tbRapidCode._ctrlServer.Rapid.Tasks)
 				{
-					task = null;
 					task = new Task(info);
 					if (task.Type == TaskType.NORMAL)
 					{
@@ -904,7 +903,7 @@ namespace DRAVEVIO.Robotics.Tps.Production
 					}
 					if (!success)
 					{
-						TacLaunchInfo info = new TacLaunchInfo("TpsViewRapid.dll", "DRAVEVIO.Robotics.Tps.Controls.TpsViewRapid", "", true, initData != null ? initData : null);
+						TacLaunchInfo info = new TacLaunchInfo("TpsViewRapid.dll", "DRAVEVIO.Robotics.Tps.Controls.TpsViewRapid", "", true, initData);
 						TacContainerContext context;
 						success = _itafSite.LaunchTPAppControl(ref info, out context);
 					}
